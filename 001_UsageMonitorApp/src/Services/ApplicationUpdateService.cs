@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -13,11 +14,14 @@ public sealed class ApplicationUpdateService : IDisposable
     /// Public so other code can reach it. The listing returns one entry per release directory, and
     /// CheckAsync reads only each entry's name and type.
     /// </summary>
-    public const string ProductContentsUrl = "https://git.telnora.kr/api/v1/repos/fenvora/SS-Releases/contents/SS-USAGE?ref=main";
+    public static string ProductContentsUrl => ReleaseHost + "/api/v1/repos/fenvora/SS-Releases/contents/SS-USAGE?ref=main";
 
     private const string ProductId = "SS-USAGE";
+    /// <summary>USAGE_MONITOR_RELEASE_HOST, when set, replaces the public host, so a test can serve releases locally.</summary>
+    private static string ReleaseHost =>
+        Environment.GetEnvironmentVariable("USAGE_MONITOR_RELEASE_HOST") is { Length: > 0 } host ? host.TrimEnd('/') : "https://git.telnora.kr";
     private const string PlatformId = "win-x64";
-    private const string ReleaseBaseUrl = "https://git.telnora.kr/fenvora/SS-Releases/raw/branch/main/SS-USAGE/";
+    private static string ReleaseBaseUrl => ReleaseHost + "/fenvora/SS-Releases/raw/branch/main/SS-USAGE/";
 
     private static readonly JsonSerializerOptions SerializerOptions = new() { PropertyNameCaseInsensitive = true };
     private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(20) };

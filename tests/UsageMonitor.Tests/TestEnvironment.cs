@@ -11,7 +11,7 @@ namespace UsageMonitor.Tests;
 internal sealed class TestEnvironment : IDisposable
 {
     private static readonly string[] Variables =
-        ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "CODEX_HOME", "CLAUDE_CONFIG_DIR", "PATH", "USAGE_MONITOR_RELEASE_HOST"];
+        ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR", "CODEX_HOME", "CLAUDE_CONFIG_DIR", "PATH", "USAGE_MONITOR_RELEASE_HOST"];
     private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
 
     public TestEnvironment(bool withStubs = true)
@@ -20,6 +20,7 @@ internal sealed class TestEnvironment : IDisposable
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Root, "tmp")).FullName);
         Environment.SetEnvironmentVariable("CODEX_HOME", null);
         Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", null);
         Environment.SetEnvironmentVariable("PATH", withStubs ? StubsDirectory + Path.PathSeparator + _saved["PATH"] : Path.Combine(Root, "no-cli"));

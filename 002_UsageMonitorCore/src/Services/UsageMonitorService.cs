@@ -46,24 +46,15 @@ public sealed class UsageMonitorService() : AgentAccountService<CodexAccountUsag
                 ? emailElement.GetString()
                 : null;
 
-            JsonElement limits;
-            try
-            {
-                limits = (await session.RequestAsync(3, "account/rateLimits/read", new JsonObject(), limit.Token).ConfigureAwait(false))
-                    .GetProperty("rateLimits");
-            }
-            catch (AppServerException exception) when (exception.Message.Contains("401", StringComparison.Ordinal)
-                || exception.Message.Contains("unauthorized", StringComparison.OrdinalIgnoreCase))
-            {
-                return (null, new MonitorStatus(MonitorConnectionState.UnauthorizedMustReinstall, "로그인이 만료되었습니다. 다시 로그인해 주세요."), email);
-            }
-
+            JsonElement limits = (await session.RequestAsync(3, "account/rateLimits/read", new JsonObject(), limit.Token).ConfigureAwait(false))
+                .GetProperty("rateLimits");
             UsageSnapshot snapshot = new(ReadWindow(limits, "primary"), ReadWindow(limits, "secondary"), DateTimeOffset.UtcNow);
             return (snapshot, new MonitorStatus(MonitorConnectionState.Success, "정상"), email);
         }
-        catch (AppServerException exception)
+        catch (AppServerException exception) when (exception.Message.Contains("401", StringComparison.Ordinal)
+            || exception.Message.Contains("unauthorized", StringComparison.OrdinalIgnoreCase))
         {
-            return (null, new MonitorStatus(MonitorConnectionState.Error, "사용량을 읽지 못했습니다: " + exception.Message), null);
+            return (null, new MonitorStatus(MonitorConnectionState.UnauthorizedMustReinstall, "로그인이 만료되었습니다. 다시 로그인해 주세요."), null);
         }
         finally
         {
@@ -113,15 +104,19 @@ public sealed class UsageMonitorService() : AgentAccountService<CodexAccountUsag
             {
                 string line = await output.ReadLineAsync(cancellationToken).ConfigureAwait(false)
                     ?? throw new AppServerException("app-server가 응답 없이 종료되었습니다.");
-                JsonElement message;
-                try { message = JsonDocument.Parse(line).RootElement; }
+                JsonDocument document;
+                try { document = JsonDocument.Parse(line); }
                 catch (JsonException) { continue; }
-                if (message.ValueKind != JsonValueKind.Object || !message.TryGetProperty("id", out JsonElement answered)
-                    || answered.ValueKind != JsonValueKind.Number || answered.GetInt32() != id)
-                    continue;
-                if (message.TryGetProperty("error", out JsonElement error))
-                    throw new AppServerException(error.TryGetProperty("message", out JsonElement text) ? text.GetString() ?? "" : error.GetRawText());
-                return message.GetProperty("result");
+                using (document)
+                {
+                    JsonElement message = document.RootElement;
+                    if (message.ValueKind != JsonValueKind.Object || !message.TryGetProperty("id", out JsonElement answered)
+                        || answered.ValueKind != JsonValueKind.Number || !answered.TryGetInt32(out int answeredId) || answeredId != id)
+                        continue;
+                    if (message.TryGetProperty("error", out JsonElement error))
+                        throw new AppServerException(error.TryGetProperty("message", out JsonElement text) ? text.GetString() ?? "" : error.GetRawText());
+                    return message.GetProperty("result").Clone();
+                }
             }
         }
     }

@@ -42,6 +42,13 @@ public sealed class CodexUsageTests
         Assert.Equal(MonitorConnectionState.UnauthorizedMustReinstall, usage.Status.State);
         // The last good reading stays for the row to show as earlier data.
         Assert.NotNull(usage.Snapshot);
+
+        // Expired before the program started: the account is still named by the e-mail read before the 401.
+        await using UsageMonitorService restarted = new();
+        await restarted.RefreshAsync();
+        CodexAccountUsage expiredAtStart = Assert.Single(restarted.Accounts);
+        Assert.Equal(MonitorConnectionState.UnauthorizedMustReinstall, expiredAtStart.Status.State);
+        Assert.EndsWith("@example.com", expiredAtStart.Account.DisplayName);
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public sealed class UsageMonitorService() : AgentAccountService<CodexAccountUsag
         limit.CancelAfter(SessionTimeout);
         process.Start();
         Task drainError = process.StandardError.BaseStream.CopyToAsync(Stream.Null, limit.Token);
+        string? email = null;
         try
         {
             AppServerSession session = new(process.StandardInput, new BoundedJsonLineReader(process.StandardOutput.BaseStream));
@@ -42,7 +43,7 @@ public sealed class UsageMonitorService() : AgentAccountService<CodexAccountUsag
                 .GetProperty("account");
             if (account.ValueKind != JsonValueKind.Object)
                 return (null, new MonitorStatus(MonitorConnectionState.LoginRequired, "로그인이 필요합니다."), null);
-            string? email = account.TryGetProperty("email", out JsonElement emailElement) && emailElement.ValueKind == JsonValueKind.String
+            email = account.TryGetProperty("email", out JsonElement emailElement) && emailElement.ValueKind == JsonValueKind.String
                 ? emailElement.GetString()
                 : null;
 
@@ -54,7 +55,7 @@ public sealed class UsageMonitorService() : AgentAccountService<CodexAccountUsag
         catch (AppServerException exception) when (exception.Message.Contains("401", StringComparison.Ordinal)
             || exception.Message.Contains("unauthorized", StringComparison.OrdinalIgnoreCase))
         {
-            return (null, new MonitorStatus(MonitorConnectionState.UnauthorizedMustReinstall, "로그인이 만료되었습니다. 다시 로그인해 주세요."), null);
+            return (null, new MonitorStatus(MonitorConnectionState.UnauthorizedMustReinstall, "로그인이 만료되었습니다. 다시 로그인해 주세요."), email);
         }
         finally
         {

@@ -57,7 +57,8 @@ public sealed class ResetStrategyTests
     {
         await using Setup setup = await Setup.SignedInAsync(new() { Enabled = true, VerifyAfterSend = true, RetryMinutes = 1, Targets = ["codex:0"] });
         // The send is lost: the stand-in's windows start over before the check.
-        setup.Host.AfterDelay = () => TestEnvironment.SetState(setup.Environment.CodexState, "windows", new JsonObject());
+        Action lost = () => TestEnvironment.SetState(setup.Environment.CodexState, "windows", new JsonObject());
+        setup.Host.AfterDelay = lost;
 
         await setup.Engine.RunNow(CancellationToken.None);
         setup.Time.Now = Start.AddSeconds(30);
@@ -73,6 +74,15 @@ public sealed class ResetStrategyTests
 
         Assert.Equal(["codex:0", "codex:0"], setup.Host.Sent);
         Assert.False(setup.Engine.IsAwakeNeeded());
+
+        // A failed target taken out of the targets is not tried again.
+        setup.Host.AfterDelay = lost;
+        await setup.Engine.RunNow(CancellationToken.None);
+        setup.Options.Targets.Clear();
+        setup.Time.Now = Start.AddSeconds(122);
+        setup.Engine.Tick(CancellationToken.None);
+        await setup.RoundEndedAsync();
+        Assert.Equal(3, setup.Host.Sent.Count);
     }
 
     [Fact]
@@ -86,6 +96,19 @@ public sealed class ResetStrategyTests
         setup.Engine.Tick(CancellationToken.None);
         await setup.RoundEndedAsync();
         setup.Engine.Tick(CancellationToken.None);
+
+        // A time added after it passed, or one that passes while the strategy is off, does not fire.
+        setup.Time.Now = Start.AddMinutes(4);
+        setup.Engine.Tick(CancellationToken.None);
+        setup.Options.Times.Add("10:03");
+        setup.Engine.Tick(CancellationToken.None);
+        setup.Options.Enabled = false;
+        setup.Options.Times.Add("10:05");
+        setup.Time.Now = Start.AddMinutes(6);
+        setup.Engine.Tick(CancellationToken.None);
+        setup.Options.Enabled = true;
+        setup.Engine.Tick(CancellationToken.None);
+        await setup.RoundEndedAsync();
 
         Assert.Equal(["codex:0"], setup.Host.Sent);
     }

@@ -39,8 +39,12 @@ public sealed class ResetStrategyEngine
         IReadOnlyList<string> keys;
         lock (_gate)
         {
-            if (!options.Enabled || _running) return;
             DateTimeOffset now = _time.GetLocalNow();
+            // A time that passed while the strategy was off, or before it was set, is not caught up on either.
+            if (!options.Enabled) _lastSlot = now;
+            if (!options.Enabled || _running) return;
+            // A target taken out of the targets since it failed is not tried again.
+            _retryKeys = _retryKeys.Where(options.Targets.Contains).ToArray();
             DateTimeOffset? slot = Slots(options, now.AddDays(-1)).Where(time => time <= now).Select(time => (DateTimeOffset?)time).LastOrDefault();
             if (slot is { } due && due > _lastSlot)
             {
@@ -50,11 +54,13 @@ public sealed class ResetStrategyEngine
             }
             else if (_retryKeys.Count > 0 && now >= _retryAt)
             {
+                _lastSlot = now;
                 keys = _retryKeys;
                 _log.Info($"실패한 대상 다시 시도: {string.Join(", ", keys)}");
             }
             else
             {
+                _lastSlot = now;
                 return;
             }
             _running = true;

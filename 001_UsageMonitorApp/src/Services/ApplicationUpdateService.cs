@@ -121,8 +121,10 @@ public sealed class ApplicationUpdateService : IDisposable
             if (totalRead != update.Size)
                 throw new InvalidDataException("다운로드한 업데이트 파일 크기가 일치하지 않습니다.");
 
-            await using FileStream hashSource = File.OpenRead(temporaryPath);
-            string actualHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(hashSource, cancellationToken).ConfigureAwait(false));
+            string actualHash;
+            // Closed before the move below: Windows refuses to rename a file that is still open.
+            await using (FileStream hashSource = File.OpenRead(temporaryPath))
+                actualHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(hashSource, cancellationToken).ConfigureAwait(false));
             // ToHexString yields uppercase, so the manifest hash may be written in either case.
             if (!actualHash.Equals(update.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("다운로드한 업데이트 파일의 체크섬이 일치하지 않습니다.");

@@ -255,7 +255,7 @@ public partial class App : System.Windows.Application
     {
         // Created once and reused; the update service is non-null here because OnStartup creates
         // it before the tray menu can call this.
-        _aboutWindow ??= new AboutWindow(_applicationUpdateService!, Shutdown);
+        _aboutWindow ??= new AboutWindow(_applicationUpdateService!, ExitApplication);
         _aboutWindow.Show();
         _aboutWindow.Activate();
     }
@@ -264,7 +264,7 @@ public partial class App : System.Windows.Application
     {
         // Shared by manual and automatic checks, so a later check updates the same window instead
         // of opening another.
-        _updateWindow ??= new UpdateWindow(_applicationUpdateService!, Shutdown);
+        _updateWindow ??= new UpdateWindow(_applicationUpdateService!, ExitApplication);
         _updateWindow.Show();
         _updateWindow.Activate();
         return _updateWindow;
@@ -367,6 +367,13 @@ public partial class App : System.Windows.Application
         // from the exit path.
         _widgetWindow?.CloseForExit();
         Shutdown();
+    }
+
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs eventArgs)
+    {
+        base.OnSessionEnding(eventArgs);
+        // Windows ending the session exits the program; it must not save the widget as hidden.
+        if (!eventArgs.Cancel) ExitApplication();
     }
 
     protected override void OnExit(ExitEventArgs eventArgs)

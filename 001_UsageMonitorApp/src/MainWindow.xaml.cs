@@ -35,10 +35,14 @@ public partial class MainWindow : Window
         _showSizeMenu = showSizeMenu;
     }
 
+    /// <summary>The window scales with its content; a size saved for the new mode is applied afterwards.</summary>
     public void SetMiniMode(bool useMiniWidget)
     {
-        ContentScale.ScaleX = useMiniWidget ? MiniScale : 1;
-        ContentScale.ScaleY = useMiniWidget ? MiniScale : 1;
+        double scale = useMiniWidget ? MiniScale : 1;
+        Width *= scale / ContentScale.ScaleX;
+        Height *= scale / ContentScale.ScaleY;
+        ContentScale.ScaleX = scale;
+        ContentScale.ScaleY = scale;
     }
 
     public void SetPinned(bool isPinned)

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using UsageMonitor.Core.Models;
 using UsageMonitor.Core.Services;
 
@@ -14,7 +15,7 @@ public sealed class SettingsTests
         {
             ShowCodex = false, ShowClaude = false, ShowGemini = true, CodexColor = "#111111", ClaudeColor = "#222222", GeminiColor = "#333333",
             CheckForUpdatesOnStartup = false, WidgetVisible = false, UseMiniWidget = true, IsPinned = true,
-            WidgetLeft = 1, WidgetTop = 2, WidgetWidth = 3, WidgetHeight = 4, MiniWidgetLeft = 5, MiniWidgetTop = 6, MiniWidgetWidth = 7, MiniWidgetHeight = 8,
+            WidgetLeft = double.NaN, WidgetTop = 2, WidgetWidth = 3, WidgetHeight = 4, MiniWidgetLeft = 5, MiniWidgetTop = 6, MiniWidgetWidth = 7, MiniWidgetHeight = 8,
             ResetStrategy = new()
             {
                 Enabled = true, Times = ["05:15", "17:00"], Targets = ["codex:1", "claude:0"], WakeFromSleep = true, OnlyWhenIdle = true,
@@ -24,7 +25,8 @@ public sealed class SettingsTests
 
         new SettingsStore().Save(settings);
 
-        Assert.Equal(JsonSerializer.Serialize(settings), JsonSerializer.Serialize(new SettingsStore().Load()));
+        JsonSerializerOptions named = new() { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
+        Assert.Equal(JsonSerializer.Serialize(settings, named), JsonSerializer.Serialize(new SettingsStore().Load(), named));
     }
 
     [Fact]

@@ -1,11 +1,13 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using UsageMonitor.Core.Models;
 
 namespace UsageMonitor.Core.Services;
 
 public sealed class SettingsStore
 {
-    private static readonly JsonSerializerOptions SerializerOptions = new() { WriteIndented = true };
+    // A widget never shown this run has NaN coordinates; App reads non-finite ones back as "none".
+    private static readonly JsonSerializerOptions SerializerOptions = new() { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
     private static string FilePath => Path.Combine(AppPaths.DataDirectory, "settings.json");
 

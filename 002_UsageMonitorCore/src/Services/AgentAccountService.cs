@@ -48,7 +48,7 @@ public abstract class AgentAccountService<TUsage, TSnapshot> : IAsyncDisposable 
     public event EventHandler? Changed;
 
     public IReadOnlyList<TUsage> Accounts => Current.Select(account =>
-        CreateUsage(account.Id, account.Email ?? $"계정 {account.Id}", account.Home, account.Snapshot, account.Status)).ToArray();
+        CreateUsage(account.Id, account.DisplayName, account.Home, account.Snapshot, account.Status)).ToArray();
 
     /// <summary>Success when any account could be read, else the default account's state.</summary>
     public MonitorStatus Status => Current.FirstOrDefault(account => account.Status.State == MonitorConnectionState.Success)?.Status
@@ -108,7 +108,7 @@ public abstract class AgentAccountService<TUsage, TSnapshot> : IAsyncDisposable 
 
     /// <summary>A target can be sent to only while its home folder exists.</summary>
     public IReadOnlyList<ResetStrategyTarget> GetResetStrategyTargets() => Current
-        .Select(account => new ResetStrategyTarget(_command, account.Id, account.Email ?? $"계정 {account.Id}", account.Home, Directory.Exists(account.Home)))
+        .Select(account => new ResetStrategyTarget(_command, account.Id, account.DisplayName, account.Home, Directory.Exists(account.Home)))
         .ToArray();
 
     private protected async Task RefreshAccountsAsync(bool checkVersion, CancellationToken cancellationToken)
@@ -186,6 +186,7 @@ public abstract class AgentAccountService<TUsage, TSnapshot> : IAsyncDisposable 
     private sealed record AccountState(string Id, string Home)
     {
         public string? Email { get; init; }
+        public string DisplayName => Email ?? $"계정 {Id}";
         public TSnapshot? Snapshot { get; init; }
         public MonitorStatus Status { get; init; } = new(MonitorConnectionState.Updating, "조회 중…");
     }

@@ -104,7 +104,7 @@ public sealed class ResetStrategyEngine
         return NextSlot() is { } next && next - _time.GetLocalNow() <= WakeLead;
     }
 
-    /// <summary>Each set time on the given local day and the day after, in order.</summary>
+    /// <summary>Each set time on the given local day and the two days after, in order.</summary>
     private IEnumerable<DateTimeOffset> Slots(ResetStrategyOptions options, DateTimeOffset day)
     {
         IReadOnlyList<TimeOnly> times = options.ParsedTimes();
